@@ -40,10 +40,10 @@ internal sealed class NativeHudLayer {
   /// </summary>
   private static bool CoversViewport(Rect candidate,Rect viewport){ return candidate.width>=viewport.width*.92f && candidate.height>=viewport.height*.92f && candidate.xMin<=viewport.xMin+viewport.width*.04f && candidate.yMin<=viewport.yMin+viewport.height*.04f && candidate.xMax>=viewport.xMax-viewport.width*.04f && candidate.yMax>=viewport.yMax-viewport.height*.04f; }
   /// <summary>
-  /// In Remove mode only unfinished quests take rows. Pins are capped at MaxRows, so extra pins are
+  /// In Hide mode only unfinished quests take rows. Pins are capped at MaxRows, so extra pins are
   /// never shown.
   /// </summary>
-  public void Sync(List<QuestView> quests,bool visible,PanelCorner anchor,int horizontalInset,int verticalInset,float requestedScale,float readabilityScale,bool autoScaleToResolution,CompletedQuestMode completedMode,bool showStatus,Rect? currencyBadge,int currencyGap,int totalDailyQuests,bool hasSeenDailyQuests,List<QuestView> pinned){ if(!Attached)return; int remaining=0; for(int i=0;i<quests.Count;i++)if(!quests[i].Completed)remaining++; int modeCount=completedMode==CompletedQuestMode.Remove?remaining:quests.Count; bool empty=modeCount==0; int pinRows=Math.Min(pinned.Count,MaxRows);
+  public void Sync(List<QuestView> quests,bool visible,PanelCorner anchor,int horizontalInset,int verticalInset,float requestedScale,float readabilityScale,bool autoScaleToResolution,CompletedQuestMode completedMode,bool showStatus,Rect? currencyBadge,int currencyGap,int totalDailyQuests,bool hasSeenDailyQuests,List<QuestView> pinned){ if(!Attached)return; int remaining=0; for(int i=0;i<quests.Count;i++)if(!quests[i].Completed)remaining++; int modeCount=completedMode==CompletedQuestMode.Hide?remaining:quests.Count; bool empty=modeCount==0; int pinRows=Math.Min(pinned.Count,MaxRows);
  // The panel is hidden when there is nothing at all to report and status display is off.
  if(!visible||(pinRows==0&&empty&&quests.Count==0&&!showStatus&&!hasSeenDailyQuests)){_panel.style.display=DisplayStyle.None;return;} if(_panel.resolvedStyle.display==DisplayStyle.None)_panel.style.display=DisplayStyle.Flex;
  // Heights are in design units. Three quests give 32+3*30+5 = 127. An empty list gives 71. Seven
