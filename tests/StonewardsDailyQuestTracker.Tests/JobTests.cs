@@ -35,6 +35,7 @@ namespace StonewardsDailyQuestTracker.Tests
             game.Start("currency 12,450", "daily A 1 4 Catch fish", "frames 2");
             // The badge spans x 1696..1896 and y 16..72; the default gap is 8.
             Rect card = game.Host.Card.Value;
+            Assert.Equal("native", game.Host.Hud);
             Assert.Equal(80f, card.y, 1);
             Assert.Equal(1896f, card.xMax, 1);
         }

@@ -38,14 +38,26 @@ namespace StonewardsDailyQuestTracker.Tests
         /// </summary>
         public Host Start(params string[] commands)
         {
+            Reset();
+            Host = new Host();
+            Run(commands);
+            return Host;
+        }
+
+        /// <summary>Clears the engine's objects and state; returns the game's side for a part's test.</summary>
+        public GameWorld NewWorld()
+        {
+            Reset();
+            return new GameWorld();
+        }
+
+        private static void Reset()
+        {
             foreach (UnityEngine.Object item in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) UnityEngine.Object.DestroyImmediate(item);
             Screen.SetResolution(1920, 1080, true);
             Time.unscaledTime = 0f;
             Input.KeysDown.Clear();
             GUI.Drawn.Clear();
-            Host = new Host();
-            Run(commands);
-            return Host;
         }
 
         public void Run(params string[] commands)
