@@ -1,5 +1,5 @@
 // Stand-in for Unity's scene management, with only the members that the plugin and the example host
-// call. Loading a scene only makes it the active one and raises sceneLoaded; no objects are unloaded.
+// call. Loading a scene only makes a new one active and raises sceneLoaded; no objects are unloaded.
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -10,9 +10,7 @@ namespace UnityEngine.SceneManagement
     {
         private readonly int _handle;
 
-        internal Scene(string name, int handle) { this.name = name; _handle = handle; }
-
-        public string name { get; }
+        internal Scene(int handle) { _handle = handle; }
 
         public bool IsValid() => _handle != 0;
     }
@@ -21,13 +19,13 @@ namespace UnityEngine.SceneManagement
     {
         private static int _loaded = 1;
 
-        internal static Scene Active { get; private set; } = new Scene("Main", 1);
+        internal static Scene Active { get; private set; } = new Scene(1);
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         public static void LoadScene(string sceneName)
         {
-            Active = new Scene(sceneName, ++_loaded);
+            Active = new Scene(++_loaded);
             sceneLoaded?.Invoke(Active, LoadSceneMode.Single);
         }
     }
