@@ -40,9 +40,9 @@ namespace Example
             {
                 case "screen": Screen.SetResolution(int.Parse(words[1]), int.Parse(words[2]), true); break;
                 case "currency": Game.ShowCurrency(rest); break;
-                case "daily": Game.AddDaily(words[1], Number(words[2]), Number(words[3]), string.Join(" ", words.Skip(4))); break;
-                case "global": Game.AddGlobal(words[1], Number(words[2]), Number(words[3]), string.Join(" ", words.Skip(4))); break;
-                case "progress": Game.SetProgress(words[1], Number(words[2])); break;
+                case "daily": Game.AddDaily(words[1], Parse(words[2]), Parse(words[3]), string.Join(" ", words.Skip(4))); break;
+                case "global": Game.AddGlobal(words[1], Parse(words[2]), Parse(words[3]), string.Join(" ", words.Skip(4))); break;
+                case "progress": Game.SetProgress(words[1], Parse(words[2])); break;
                 case "complete": Game.Complete(words[1]); break;
                 case "menu": Game.OpenMenu(rest == "open"); break;
                 case "click": Click(words[1]); break;
@@ -97,7 +97,7 @@ namespace Example
         public IEnumerable<string> Show()
         {
             yield return "HUD: " + Hud;
-            if (Card is Rect card) yield return "Card: " + Format(card) + " " + Number(card.width) + "x" + Number(card.height);
+            if (Card is Rect card) yield return "Card: " + Format(card) + " " + Pixels(card.width) + "x" + Pixels(card.height);
             foreach (KeyValuePair<Rect, string> text in Texts()) yield return "  " + Format(text.Key) + " " + text.Value;
         }
 
@@ -139,10 +139,10 @@ namespace Example
             return element.panel != null;
         }
 
-        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+        private static float Parse(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
-        private static string Number(float value) => Math.Round(value).ToString(CultureInfo.InvariantCulture);
+        private static string Pixels(float value) => Math.Round(value).ToString(CultureInfo.InvariantCulture);
 
-        private static string Format(Rect rect) => "(" + Number(rect.x) + ", " + Number(rect.y) + ")";
+        private static string Format(Rect rect) => "(" + Pixels(rect.x) + ", " + Pixels(rect.y) + ")";
     }
 }
