@@ -69,9 +69,7 @@ namespace StonewardsDailyQuestTracker.Tests
         {
             TestGame game = new TestGame();
             game.Start("currency 1,250", "daily A 0 2 One");
-            Resources.FindObjectsOfTypeAll<UnityEngine.UIElements.UIDocument>()
-                .Select(document => UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.VisualElement>(document.rootVisualElement, "QuestNotificationHolder"))
-                .First(holder => holder != null).RemoveFromHierarchy();
+            TestGame.Find("QuestNotificationHolder").RemoveFromHierarchy();
             game.Run("frames 100");
             Assert.Equal("legacy", game.Host.Hud);
             Assert.Single(game.Log.ToString().Split('\n'), line => line.Contains("QuestNotificationHolder unavailable. Using legacy OnGUI HUD."));

@@ -34,21 +34,10 @@ namespace StonewardsDailyQuestTracker.Tests
             Assert.Null(root.parent);
 
             // The same badge moved to the left half of the screen is not the currency label.
-            VisualElement moved = FindBadge();
-            moved.style.right = 1500f;
+            TestGame.Find("Badge").style.right = 1500f;
             anchor.Reset();
             anchor.RefreshIfNeeded();
             Assert.False(anchor.TryGetBadgeBounds(out Rect _));
-        }
-
-        private static VisualElement FindBadge()
-        {
-            foreach (UIDocument document in Resources.FindObjectsOfTypeAll<UIDocument>())
-            {
-                VisualElement badge = document.rootVisualElement.Q<VisualElement>("Badge");
-                if (badge != null) return badge;
-            }
-            return null;
         }
     }
 }

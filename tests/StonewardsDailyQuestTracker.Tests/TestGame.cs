@@ -67,6 +67,12 @@ namespace StonewardsDailyQuestTracker.Tests
 
         public List<string> Texts => Host.Texts().Select(text => text.Value).ToList();
 
+        /// <summary>The first element with this name in any of the game's documents.</summary>
+        public static UnityEngine.UIElements.VisualElement Find(string name) =>
+            Resources.FindObjectsOfTypeAll<UnityEngine.UIElements.UIDocument>()
+                .Select(document => UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.VisualElement>(document.rootVisualElement, name))
+                .First(element => element != null);
+
         public Rect TextRect(string text) => Host.Texts().First(item => item.Value == text).Key;
     }
 }
