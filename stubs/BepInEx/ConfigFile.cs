@@ -1,5 +1,6 @@
 // Stand-in for BepInEx 5's config file: `[Section]` and `Key = Value` lines, read when the file is
-// opened and written again whenever a bound value changes. Only the members the plugin calls are here.
+// opened and written when a key is first bound or a bound value changes. Only the members the plugin
+// calls are here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,7 +39,7 @@ namespace BepInEx.Configuration
                 try { value = (T)(typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true) : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)); }
                 catch (Exception) { value = defaultValue; }
             }
-            Set(section, key, ToText(value));
+            else Save(section, key, value);
             return new ConfigEntry<T>(this, section, key, value);
         }
 

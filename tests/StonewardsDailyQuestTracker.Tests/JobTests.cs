@@ -17,6 +17,11 @@ namespace StonewardsDailyQuestTracker.Tests
             Assert.Contains("Daily quest API bound", log);
             Assert.DoesNotContain("icon load failed", log);
             Assert.DoesNotContain("Exception", log);
+            string config = File.ReadAllText(game.ConfigPath);
+            Assert.Contains("[Panel]", config);
+            Assert.Contains("Corner = TopRight", config);
+            Assert.Contains("CompletedQuests = Mark", config);
+            Assert.Contains("[Pins]", config);
         }
 
         [Fact]
