@@ -64,7 +64,7 @@ namespace StonewardsDailyQuestTracker
             // Use the smaller of the two axis ratios, so a non-16:9 screen shrinks the panel
             // without stretching it. Example: 1280x1024 gives min(0.667, 0.948) = 0.667.
             float resolutionScale = autoScaleToResolution
-                ? Mathf.Min((float)Screen.width / ReferenceWidth, (float)Screen.height / ReferenceHeight)
+                ? Mathf.Min(Screen.width / ReferenceWidth, Screen.height / ReferenceHeight)
                 : 1f;
             float scale = explicitScale * resolutionScale;
             // Clamp so the scaled panel fits inside the screen minus both edge margins. Example:
