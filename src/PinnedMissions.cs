@@ -485,7 +485,7 @@ namespace StonewardsDailyQuestTracker
             IList quests = null;
             object database = Get(QuestDatabase, manager);
             if (database != null)
-                quests = Get(database.GetType().GetField("Quests", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static), database) as IList;
+                quests = Get(database.GetType().GetField("Quests", Flags), database) as IList;
             foreach (string id in _ids)
             {
                 object quest = null;

@@ -192,9 +192,9 @@ namespace StonewardsDailyQuestTracker
                 MethodInfo[] methods;
                 try
                 {
-                    fields = type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                    properties = type.GetProperties(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                    methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                    fields = type.GetFields(Flags | BindingFlags.DeclaredOnly);
+                    properties = type.GetProperties(Flags | BindingFlags.DeclaredOnly);
+                    methods = type.GetMethods(Flags | BindingFlags.DeclaredOnly);
                 }
                 catch (Exception failure)
                 {
@@ -368,7 +368,7 @@ namespace StonewardsDailyQuestTracker
                 FieldInfo[] fields;
                 // If reflection fails on one level, that level yields nothing and the walk moves
                 // on to the base type.
-                try { fields = type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly); }
+                try { fields = type.GetFields(Flags | BindingFlags.DeclaredOnly); }
                 catch { fields = new FieldInfo[0]; }
                 foreach (FieldInfo field in fields) yield return field;
             }
@@ -386,7 +386,7 @@ namespace StonewardsDailyQuestTracker
             try
             {
                 // Without DeclaredOnly, private fields of base types are not searched.
-                return type.GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(f => HasToken(f.Name, "dailyquest", "dailymission"));
+                return type.GetFields(Flags).Any(f => HasToken(f.Name, "dailyquest", "dailymission"));
             }
             catch { return false; }
         }
