@@ -195,8 +195,7 @@ namespace StonewardsDailyQuestTracker
                     {
                         // The click handler keeps the ID the pin was created for. userData is
                         // refreshed on every pass and only drives appearance and tooltips.
-                        string capturedId = id;
-                        pin = new Button(() => Toggle(capturedId)) { name = "DailyQuestTrackerPin", pickingMode = PickingMode.Position };
+                        pin = new Button(() => Toggle(id)) { name = "DailyQuestTrackerPin", pickingMode = PickingMode.Position };
                         pin.focusable = false;
                         pin.style.position = Position.Absolute;
                         pin.style.right = PinRightInset;
@@ -235,17 +234,15 @@ namespace StonewardsDailyQuestTracker
                             pin.style.fontSize = 25;
                             pin.style.unityTextAlign = TextAnchor.MiddleCenter;
                         }
-                        // The handlers capture this local so the callbacks refer to this pin.
-                        Button hoveredPin = pin;
                         pin.RegisterCallback<PointerEnterEvent>(evt =>
                         {
-                            _hoveredPins.Add(hoveredPin);
-                            SetPinAppearance(hoveredPin, (string)hoveredPin.userData, true);
+                            _hoveredPins.Add(pin);
+                            SetPinAppearance(pin, (string)pin.userData, true);
                         });
                         pin.RegisterCallback<PointerLeaveEvent>(evt =>
                         {
-                            _hoveredPins.Remove(hoveredPin);
-                            SetPinAppearance(hoveredPin, (string)hoveredPin.userData, false);
+                            _hoveredPins.Remove(pin);
+                            SetPinAppearance(pin, (string)pin.userData, false);
                         });
                         // Prevent the Global Mission Menu from interpreting this
                         // overlay as a press on its parent row.
